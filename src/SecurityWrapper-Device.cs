@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 
-using RIPEHelper.iOS;
 #endregion
 
 namespace DalviRel.Security.iOS

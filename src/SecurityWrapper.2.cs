@@ -3,7 +3,6 @@ using System.IO;
 using System.Collections.Generic;
 using System.Xml;
 using System.Net;
-using DalviRel.Common;
 using DalviRel.Security.Interfaces;
 using DalviRel.Security.JSON;
 using System.Text;
@@ -195,6 +194,14 @@ namespace DalviRel.Security.iOS
             }
 
             public override void ConnectToDevice(string boxName)
+            {
+            }
+
+            public override void UnityRipeCallback(string eventNumStr)
+            {
+            }
+
+            protected override void ActionAfterDiscover()
             {
             }
 

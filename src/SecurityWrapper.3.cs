@@ -4,7 +4,6 @@ using System.Collections;
 using System.Text;
 using System.Xml.Serialization;
 using DalviRel.Security.Interfaces;
-using DalviRel.Security.JavaService;
 using System.Runtime.InteropServices;
 
 namespace DalviRel.Security.iOS
@@ -522,17 +521,17 @@ namespace DalviRel.Security.iOS
 
             public void Update()
             {
-                // At most one get and one add request are in flight at a time. The flags are
-                // cleared in the service callbacks, so the queues drain one entry per completed
-                // request.
-                if (_getRequestsQueue.Count > 0 && !_getRequestInProgress)
+                // Gets and adds share one service, which drops a call while another runs, so at
+                // most one request is in flight at a time. The flags are cleared in the service
+                // callbacks, so the queues drain one entry per completed request.
+                if (_getRequestsQueue.Count > 0 && !_getRequestInProgress && !_addRequestInProgress)
                 {
                     _getRequestInProgress = true;
                     var esn = _getRequestsQueue.Dequeue();
                     CallGetRequest(esn);
                 }
 
-                if (_addRequestsQueue.Count > 0 && !_addRequestInProgress)
+                if (_addRequestsQueue.Count > 0 && !_addRequestInProgress && !_getRequestInProgress)
                 {
                     _addRequestInProgress = true;
                     var addParams = _addRequestsQueue.Dequeue();

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using DalviRel.Security.JSON;
-using DalviRel.Security.Data;
 using DalviRel.Security.Interfaces;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -302,9 +301,9 @@ namespace DalviRel.Security.iOS
 		/// </summary>
 		private class TotalShotsService : IUpdatable
 		{
-			private const string BaseUrl = "https://shots.example/api4/dalvirel/session/";
-			private const string BaseGetUrl = BaseUrl + "get_shot_count.php?";
-			private const string BaseAddUrl = BaseUrl + "add_shot_count.php?";
+			private static string BaseUrl => SecurityWrapper.Instance.Service.Options.ShotsServiceUrl;
+			private static string BaseGetUrl => BaseUrl + "get_shot_count.php?";
+			private static string BaseAddUrl => BaseUrl + "add_shot_count.php?";
 
 			private const float waitTime = 10f;
 

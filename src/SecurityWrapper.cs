@@ -2,9 +2,7 @@
 
 using System;
 using System.Collections.Generic;
-using RIPEHelper.iOS;
 
-using DalviRel.Security.Logger_;
 using DalviRel.Security.Debug_;
 #endregion
 

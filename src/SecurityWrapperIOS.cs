@@ -1,24 +1,13 @@
 using System;
-using DalviRel.Alignment;
-using DalviRel.RipeSdk;
 using System.Collections.Generic;
 using System.Text;
-using DalviRel.Random;
 using System.Runtime.InteropServices;
-using DalviRel.Common;
-using DalviRel.Logger;
-using UnityEngine;
-using Dortario.Utils.Logger;
-using DalviRel.Extensions;
 using DalviRel.Security.Interfaces;
-using DalviRel.Units;
 using DalviRel.Security.Configuration;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Security;
-using DalviRel.Version;
 using System.Xml.Serialization;
 using System.Xml;
-using DalviRel.Security.MMS;
 
 namespace DalviRel.Security.iOS
 {
@@ -906,6 +895,7 @@ namespace DalviRel.Security.iOS
                 state.isSpeedReady = isSpeedReady ? 1 : 0;
                 state.isSpinReady = isSpinReady ? 1 : 0;
                 state.isTriggerDetected = isTriggerDetected ? 1 : 0;
+                state.shotCounter = m_shotCounter;
 
                 state.speedParams_totalSpeed = m_speedParams.totalSpeed;
                 state.speedParams_totalSpeed_Confidence = m_speedParams.totalSpeedConfidence;

@@ -463,14 +463,14 @@ namespace DalviRel.Security.iOS
                     inittingRIPE = false;
                 }
 
-                // au is called at most once, on the first real ping, and sentInitFlag latches
+                // RIPELoadSucceed is raised at most once, on the first real ping, and sentInitFlag latches
                 // this.
-                if (au != null && ripePingState > int.MinValue 
+                if (RIPELoadSucceed != null && ripePingState > int.MinValue 
 					&& ripePingState != (int) RIPEEventType.RE_SEARCH_DEVICE_NEXT 
 					&& !sentInitFlag)
 				{
 					Instance.Service.Logger.Log("sending ACTION from HARWARE DONE, ping state is " + ripePingState);
-                    au();
+                    RIPELoadSucceed();
                     sentInitFlag = true;
                 }
                 else if (!(ripePingState > int.MinValue))
@@ -822,8 +822,7 @@ namespace DalviRel.Security.iOS
                 if (serial.Length > 0)
                 {
                     // Removes every character that is not a letter, digit or '-'. After a removal,
-                    // i is set to 0 and the loop's i++ then moves it to 1, so the scan resumes
-                    // from index 1 rather than 0.
+                    // i steps back, so the character that moved into index i is checked too.
                     for (int i = 0; i < serial.Length; i++)
                     {
                         if (!char.IsLetterOrDigit(serial[i]))
@@ -831,7 +830,7 @@ namespace DalviRel.Security.iOS
 							if (serial[i] != '-')
 							{
 	                            serial = serial.Remove(i, 1);
-	                            i = 0;
+	                            i--;
 							}
                         }
                     }
