@@ -59,6 +59,12 @@ namespace Servers
 
         public Action<string> Log { get; set; } = Console.WriteLine;
 
+        public Dictionary<string, string> ShotRow(string esn)
+        {
+            lock (_members)
+                return _shotRows.TryGetValue(esn, out var row) ? new Dictionary<string, string>(row) : null;
+        }
+
         public void Start()
         {
             _listener.Start();
@@ -170,7 +176,7 @@ namespace Servers
             return json.ToString();
         }
 
-        private static string Base64Xml(byte[] content)
+        public static string Base64Xml(byte[] content)
         {
             return "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<Response><base64Binary>" + Convert.ToBase64String(content) + "</base64Binary></Response>";
         }

@@ -1,0 +1,260 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using DalviRel.Security;
+using DalviRel.Security.iOS;
+using Xunit;
+using static Security.Tests.Harness;
+
+namespace Security.Tests
+{
+    /// <summary>
+    /// One test a job, through SecurityWrapper as the game uses it, with the box's stand-in.
+    /// </summary>
+    public class JobTests
+    {
+        private static readonly string Boxes =
+            Box("RIPE-Range", "REE321123456", Record("REE321123456", "Golfer", true, 400, 120, -40))
+            + Box("RIPE-Garage", "REE321654321");
+
+        private static bool Hit(float speed = 62.5f, float confidence = 0.9f)
+        {
+            return RIPEStubHitBall(speed, 14, -1.5f, 2900, 300, confidence) == 0;
+        }
+
+        [Fact]
+        public void Job01_StartLoadsTheSdkAndConnectsTheFirstBoxArmed()
+        {
+            using var h = new Harness(Boxes);
+            SecurityWrapper w = h.Start();
+            bool loaded = false, ready = false, armed = false, connected = false;
+            w.addOnRIPELoadSucceedEventHandler(() => loaded = true);
+            w.addOnDeviceReadyEventHandler(() => ready = true);
+            w.addOnDeviceArmedEventHandler(() => armed = true);
+            w.addOnDeviceConnectedEventHandler(() => connected = true);
+
+            Assert.True(h.RunUntil(() => connected, 10));
+            Assert.True(loaded && ready && armed);
+            Assert.Equal("REE321123456", w.GetSerial());
+        }
+
+        [Fact]
+        public void Job02_DiscoversTheBoxesAndConnectsOneByName()
+        {
+            using var h = new Harness(Boxes);
+            h.Host.Options.AutoConnection = false;
+            SecurityWrapper w = h.Start();
+
+            Assert.True(h.RunUntil(() => w.GetDevices().Count == 2, 8));
+            Assert.Equal(new[] { "RIPE-Range", "RIPE-Garage" }, w.GetDevices().Select(box => box.boxName));
+            Assert.False(w.IsConnected);
+            w.ConnectToDevice("RIPE-Garage");
+            Assert.True(h.RunUntil(() => w.IsConnected, 5));
+            Assert.Equal("REE321654321", w.GetSerial());
+        }
+
+        [Fact]
+        public void Job03_ShotIsReportedDiscardedOrWithheld()
+        {
+            using var h = new Harness(Boxes);
+            SecurityWrapper w = h.Start();
+            var ready = new List<RIPEHelperState>();
+            var states = new List<SecurityWrapper.ShotErrorType>();
+            int discarded = 0, armed = 0;
+            w.addOnDeviceArmedEventHandler(() => armed++);
+            w.addOnShotStateEventHandler(states.Add);
+            w.addOnShotReadyEventHandler(ready.Add);
+            w.addOnShotDiscardedEventHandler(shot => discarded++);
+
+            Assert.True(h.RunUntil(() => armed == 1, 8));
+            Assert.True(Hit());
+            Assert.True(h.RunUntil(() => states.Count == 1 && armed == 2, 3));
+            Assert.Equal(SecurityWrapper.ShotErrorType.SHOT_SUCCESS, states[0]);
+            Assert.Equal(62.5f, ready.Single().speedParams_totalSpeed);
+            Assert.Equal(2900f, ready.Single().spinParams_backSpin);
+
+            Assert.True(Hit(60, 0));
+            Assert.True(h.RunUntil(() => states.Count == 2 && armed == 3, 3));
+            Assert.Equal(SecurityWrapper.ShotErrorType.SHOT_TOTAL_SPEED_CONFIDENCE_NOT_VALID, states[1]);
+            Assert.Equal(1, discarded);
+
+            Assert.True(Hit(0));
+            Assert.True(h.RunUntil(() => states.Count == 3 && armed == 4, 3));
+            Assert.Equal(SecurityWrapper.ShotErrorType.SHOT_SUCCESS, states[2]);
+            Assert.Equal(2, discarded);
+
+            w.CanHitShot = false;
+            Assert.True(Hit());
+            Assert.True(h.RunUntil(() => states.Count == 4, 3));
+            Assert.Single(ready);
+            Assert.Equal(2, discarded);
+        }
+
+        [Fact]
+        public void Job04_EmulatorConnectsFromTheDebugDataAndMakesAShot()
+        {
+            using var h = new Harness();
+            var debug = h.Host.DebugData;
+            debug.UseEmulator = true;
+            debug.ESNNumber = "EMU000000001";
+            debug.RipeHelperState.isBoxConnected = 1;
+            debug.MmsData = Record("EMU000000001", "Emulated", true, 200, 7, -1);
+            SecurityWrapper w = h.Start();
+            var shots = new List<RIPEHelperState>();
+            w.addOnShotReadyEventHandler(shots.Add);
+
+            Assert.True(h.RunUntil(() => w.LicenseHeader != null, 12));
+            Assert.Equal(SecurityWrapper.MmsValidationResult.MmsValid, w.LicenseStatus);
+            Assert.Equal("Emulated", w.CurrentDeviceMMSData.MemberLastName);
+            Assert.Equal("EMU000000001", w.GetSerial());
+
+            debug.RipeHelperState.speedParams_totalSpeed = 50;
+            debug.MakeShot = true;
+            Assert.True(h.RunUntil(() => shots.Count == 1, 2));
+            Assert.Equal(50f, shots[0].speedParams_totalSpeed);
+            Assert.False(debug.MakeShot);
+        }
+
+        [Fact]
+        public void Job05_BoxCommandsArmModesHandednessAlignmentAndRefusedBeforeReady()
+        {
+            using var h = new Harness(Boxes);
+            SecurityWrapper w = h.Start();
+            var modes = new List<ShotMode>();
+            int armed = 0;
+            w.addOnDeviceArmedEventHandler(() => armed++);
+            w.addOnShotModeChangedEventHandler(modes.Add);
+
+            Assert.Equal(RIPEErrType.RIPE_ERR_NODE_INVALID_STATE, w.DisarmDevice());
+            w.SetAlignmentMode(true);
+            Assert.Equal(2, h.Logged("not ready to receive box commands"));
+
+            Assert.True(h.RunUntil(() => armed == 1, 8));
+            Assert.Equal(RIPEErrType.RIPE_ERR_NONE, w.DisarmDevice());
+            Assert.False(Hit());
+            Assert.Equal(RIPEErrType.RIPE_ERR_NONE, w.ArmDevice());
+            Assert.Equal(2, armed);
+            Assert.True(Hit());
+
+            Assert.Equal(RIPEErrType.RIPE_ERR_NONE, w.SendBoxCommand(RIPEBoxCmdType.RIPE_CMD_PUTTING_MODE));
+            Assert.Equal(RIPEErrType.RIPE_ERR_NONE, w.SendBoxCommand(RIPEBoxCmdType.RIPE_CMD_STANDARD_MODE));
+            Assert.Equal(new[] { ShotMode.PuttingMode, ShotMode.NormalMode }, modes);
+
+            var ripe = (SecurityWrapper.RipeUnityInterface)Get(Get(w, "_device"), "ripeInterface");
+            w.UpdateDeviceHandedness(true);
+            Assert.True(ripe.IsLefty());
+            w.SetAlignmentMode(true);
+            w.SetAlignmentMode(false);
+            Assert.Equal(2, h.Logged("not ready to receive box commands"));
+        }
+
+        [Fact]
+        public void Job06_AccessPointAndWiFiSetup()
+        {
+            using var h = new Harness(Boxes);
+            SecurityWrapper w = h.Start();
+            int ready = 0;
+            bool disconnected = false;
+            w.addOnDeviceReadyEventHandler(() => ready++);
+            w.addOnDeviceDisconnectedEventHandler(() => disconnected = true);
+            Assert.True(h.RunUntil(() => ready == 1, 8));
+
+            w.ConnectAP(out RIPEErrType error);
+            Assert.Equal(RIPEErrType.RIPE_ERR_NONE, error);
+            Assert.True(h.RunUntil(() => w.IsBoxInApMode(), 3));
+
+            w.ConnectWiFi("HomeNet", "secret", (int)RIPEEncryptionType.RIPE_ENCRYPTION_WPA, out error);
+            Assert.Equal(RIPEErrType.RIPE_ERR_NONE, error);
+            Assert.True(h.RunUntil(() => disconnected && ready == 2 && !w.IsBoxInApMode(), 5));
+            var config = new RIPENetworkConfigType();
+            Assert.Equal(0, RIPEStubGetNetworkConfig(ref config));
+            Assert.Equal("HomeNet", config.SSID);
+            Assert.Equal("secret", config.password);
+            Assert.Equal(RIPEEncryptionType.RIPE_ENCRYPTION_WPA, config.encryptionType);
+        }
+
+        [Fact]
+        public void Job07_BoxStatusAndLowBatteryWarning()
+        {
+            using var h = new Harness(Boxes);
+            SecurityWrapper w = h.Start();
+            var statuses = new List<RIPEBoxParamsType>();
+            bool connected = false;
+            w.addOnBoxStatusUpdateEventHandler(statuses.Add);
+            w.addOnDeviceConnectedEventHandler(() => connected = true);
+            Assert.True(h.RunUntil(() => connected, 10));
+            Assert.Equal(85f, statuses.Last().batteryPercent);
+            Assert.Equal(85f, w.BatteryPercent);
+            Assert.False(w.BatteryIsCharging());
+
+            RIPEStubSetBattery(8);
+            Assert.True(h.RunUntil(() => w.BatteryPercent == 8, 2));
+            Assert.Equal(ErrorWarningCodes.None, w.SecurityWrapperErrorCode());
+            Set(w, "deviceConnectedTime", DateTime.Now.AddSeconds(-11));
+            Assert.Equal(ErrorWarningCodes.LowBattery, w.SecurityWrapperErrorCode());
+            Assert.Equal(ErrorWarningCodes.None, w.SecurityWrapperErrorCode());
+            Assert.Equal(ErrorWarningCodes.None, w.SecurityWrapperErrorCode());
+
+            RIPEStubSetBattery(50);
+            Assert.True(h.RunUntil(() => w.BatteryPercent == 50, 2));
+            Assert.Equal(ErrorWarningCodes.None, w.SecurityWrapperErrorCode());
+            RIPEStubSetBattery(9);
+            Assert.True(h.RunUntil(() => w.BatteryPercent == 9, 2));
+            Assert.Equal(ErrorWarningCodes.LowBattery, w.SecurityWrapperErrorCode());
+        }
+
+        [Fact]
+        public void Job08_SerialIsCleanedAndFirmwareVersionRead()
+        {
+            using var h = new Harness(Box("RIPE-Range", "#*REE321-123456"));
+            SecurityWrapper w = h.Start();
+            bool connected = false;
+            w.addOnDeviceConnectedEventHandler(() => connected = true);
+            Assert.Equal(w.NoESN, w.GetSerial());
+            Assert.Equal("", w.GetFWVersion());
+
+            Assert.True(h.RunUntil(() => connected, 10));
+            Assert.Equal("REE321-123456", w.GetSerial());
+            Assert.Equal((1.25).ToString("N3"), w.GetFWVersion());
+        }
+
+        [Fact]
+        public void Job09_OfferedFirmwareIsUpgradedBeforeTheBoxCountsAsConnected()
+        {
+            using var h = new Harness(Box("RIPE-Range", "REE321123456", offer: "1.5"));
+            SecurityWrapper w = h.Start();
+            bool connected = false, started = false;
+            w.addOnDeviceConnectedEventHandler(() => connected = true);
+            w.addOnDeviceFWUpgradeStartedEventHandler(() => started = true);
+
+            Assert.True(h.RunUntil(() => w.IsFWUpgradeAvailable(), 8));
+            Assert.True(h.RunUntil(() => connected, 6));
+            Assert.False(w.IsFWUpgradeAvailable());
+            Assert.Equal((1.5).ToString("N3"), w.GetFWVersion());
+
+            w.UpdateFirmware();
+            Assert.True(started);
+        }
+
+        [Fact]
+        public void Job10_MembershipRecordIsReadFromAndWrittenToTheBox()
+        {
+            using var h = new Harness(Boxes);
+            SecurityWrapper w = h.Start();
+            int ready = 0;
+            w.addOnMMSDataReadyEventHandler(() => ready++);
+            Assert.True(h.RunUntil(() => w.LicenseHeader != null, 15));
+            Assert.Equal("Golfer", w.CurrentDeviceMMSData.MemberLastName);
+            Assert.Equal(120, w.TotalShotsTaken);
+
+            MMSData changed = w.CurrentDeviceMMSData.MmsDataStruct;
+            changed.MemberLastName = "Changed";
+            w.WriteMMSToDevice(changed.PackToString(1024));
+            w.CurrentDeviceMMSData.MemberLastName = "Local";
+            int written = ready;
+            w.ReadMMSFromDevice();
+            Assert.True(h.RunUntil(() => ready > written, 3));
+            Assert.Equal("Changed", w.CurrentDeviceMMSData.MemberLastName);
+        }
+    }
+}
