@@ -256,5 +256,122 @@ namespace Security.Tests
             Assert.True(h.RunUntil(() => ready > written, 3));
             Assert.Equal("Changed", w.CurrentDeviceMMSData.MemberLastName);
         }
+
+        private const string Members =
+            "REE321123456 yes Server -300 200 -300 150 0 4,34\n"
+            + "REE100000001 yes Grace -380 -10 -380 10 -20 4,34\n"
+            + "REE100000002 yes Lapsed -420 -60 -420 5 -70 4,34\n";
+
+        [Fact]
+        public void Job11_NewerServerRecordIsWrittenToTheBoxCachedAndBulkLoaded()
+        {
+            using var h = new Harness(Boxes, Members);
+            SecurityWrapper w = h.Start();
+            int ready = 0;
+            w.addOnMMSDataReadyEventHandler(() => ready++);
+            Func<string> cache = () => h.Host.Saver.GetString("MMSCache");
+
+            Assert.True(h.RunUntil(() => w.LicenseHeader != null, 20));
+            Assert.Equal("Server", w.CurrentDeviceMMSData.MemberLastName);
+            Assert.Contains("REE321123456", cache());
+            w.CurrentDeviceMMSData.MemberLastName = "Local";
+            int before = ready;
+            w.ReadMMSFromDevice();
+            Assert.True(h.RunUntil(() => ready > before, 3));
+            Assert.Equal("Server", w.CurrentDeviceMMSData.MemberLastName);
+
+            w.LoadMMSForESNs(new[] { "REE100000001", "REE100000002" });
+            Assert.True(h.RunUntil(() => cache().Contains("REE100000001") && cache().Contains("REE100000002"), 5));
+        }
+
+        [Fact]
+        public void Job12_BoxWithoutRecordGetsTheDefaultRecordAndATrial()
+        {
+            using var h = new Harness(Box("RIPE-Garage", "REE321654321"));
+            SecurityWrapper w = h.Start();
+            int ready = 0;
+            w.addOnMMSDataReadyEventHandler(() => ready++);
+
+            Assert.True(h.RunUntil(() => w.LicenseHeader != null, 20));
+            Assert.Equal(SecurityWrapper.MmsValidationResult.DeviceNotRegisteredTrial, w.LicenseStatus);
+            Assert.Contains("30 days", w.LicenseBody);
+            Assert.False(w.IsLicenseCheckFailed);
+            Assert.True(w.CurrentDeviceMMSData.FeatureFlags[0] && w.CurrentDeviceMMSData.FeatureFlags[32]);
+
+            int before = ready;
+            w.ReadMMSFromDevice();
+            Assert.True(h.RunUntil(() => ready > before, 3));
+            Assert.False(w.CurrentDeviceMMSData.Registered);
+            Assert.Equal(DateTime.Today, w.CurrentDeviceMMSData.FirstUseDate);
+            Assert.False(w.CurrentDeviceMMSData.FeatureFlags[0]);
+            Assert.True(w.CurrentDeviceMMSData.FeatureFlags[4] && w.CurrentDeviceMMSData.FeatureFlags[34]);
+        }
+
+        [Fact]
+        public void Job13_ShotsAreCountedSavedAndSyncedWithTheServer()
+        {
+            using var h = new Harness(Boxes, Members);
+            SecurityWrapper w = h.Start();
+            int armed = 0;
+            w.addOnDeviceArmedEventHandler(() => armed++);
+            Assert.True(h.RunUntil(() => w.LicenseHeader != null, 20));
+            Assert.True(h.RunUntil(() => h.Servers.ShotRow("REE321123456") != null, 5));
+            short before = w.TotalShotsTaken;
+
+            for (int i = 0; i < 2; i++)
+            {
+                int count = armed;
+                Assert.True(Hit());
+                Assert.True(h.RunUntil(() => armed > count, 3));
+            }
+            string expected = (before + 2).ToString();
+            Assert.True(h.RunUntil(() => h.Servers.ShotRow("REE321123456")["clientShotCount"] == expected, 5));
+            Assert.Equal(before + 2, w.TotalShotsTaken);
+            Assert.Contains("\"clientTotalShots\":" + expected, h.Host.Saver.GetString("TotalShots"));
+        }
+
+        [Fact]
+        public void Job14_NativeEventsArriveThroughUnityRipeCallback()
+        {
+            using var h = new Harness(Boxes);
+            SecurityWrapper w = h.Start();
+            int statuses = 0;
+            bool ready = false;
+            w.addOnBoxStatusUpdateEventHandler(status => statuses++);
+            w.addOnDeviceReadyEventHandler(() => ready = true);
+            Assert.True(h.RunUntil(() => ready, 8));
+
+            int before = statuses;
+            w.UnityRipeCallback("28");
+            Assert.Equal(before + 1, statuses);
+            Assert.True(w.IsEventReceived(RIPEEventType.RIPE_EVT_DATA_BOXSTATUS));
+            w.UnityRipeCallback("twenty-eight");
+            Assert.True(w.IsEventReceived(RIPEEventType.RIPE_EVT_DATA_BOXSTATUS));
+            Assert.Equal(1, h.Logged("Error converting event string"));
+            w.UnityRipeCallback("77");
+            Assert.True(w.IsEventReceived((RIPEEventType)77));
+            Assert.Equal(1, h.Logged("EVT not handled: 77"));
+        }
+
+        [Fact]
+        public void Job15_PauseResumesAndQuitStopsTheBox()
+        {
+            using var h = new Harness(Boxes);
+            SecurityWrapper w = h.Start();
+            int statuses = 0;
+            w.addOnBoxStatusUpdateEventHandler(status => statuses++);
+            Assert.True(h.RunUntil(() => statuses > 0, 8));
+
+            w.OnApplicationPause(true);
+            Assert.Equal(0, h.Logged("re-arming ripe from pause"));
+            w.OnApplicationPause(false);
+            Assert.Equal(1, h.Logged("re-arming ripe from pause"));
+
+            w.OnDisable();
+            h.RunUntil(() => false, 0.2f);
+            int after = statuses;
+            h.RunUntil(() => false, 1.5f);
+            Assert.Equal(after, statuses);
+        }
     }
 }
