@@ -546,11 +546,11 @@ namespace DalviRel.Security.iOS
             {
                 // Merging needs both a connected device and a finished MMS read from the device.
                 // Otherwise CurrentDeviceMMSData may not reflect this unit.
-                if (!SecurityWrapper.Instance.IsConnected || !SecurityWrapper.Instance._isRequestToMMSServerCompleted)
+                if (!SecurityWrapper.Instance.IsConnected || !SecurityWrapper.Instance.isMMSDataReady)
                 {
                     SecurityWrapper.Instance.Service.Logger.Log(
-                        string.Format("TotalShots. CompareWithServerData stops because : IsDeviceConnected={0}, IsRequestToServerComplete={1}",
-                            SecurityWrapper.Instance.IsConnected, SecurityWrapper.Instance._isRequestToMMSServerCompleted));
+                        string.Format("TotalShots. CompareWithServerData stops because : IsDeviceConnected={0}, IsMMSDataReady={1}",
+                            SecurityWrapper.Instance.IsConnected, SecurityWrapper.Instance.isMMSDataReady));
                     return;
                 }
 

@@ -86,8 +86,8 @@ namespace DalviRel.Security.iOS
             _device = Service.DebugData.UseEmulator ? (AbstractDevice)new DeviceEmulator() : new Device();
             _device.Start();
             _device.OnDeviceConnected += OnDeviceConnected;
-            _device.OnMMSDataReady += OnMMSReady;
             _device.OnMMSDataReady += () => isMMSDataReady = true;
+            _device.OnMMSDataReady += OnMMSReady;
             _device.OnShotReady += BallHitHandler;
 
             _totalShotsCounter = new TotalShotsCounter();

@@ -26,7 +26,6 @@ namespace Security.Tests
             h.Host.DebugData.RipeHelperState.isBoxConnected = 1;
             wrapper = h.Start();
             Set(wrapper, "lastActiveEsn", "ESN1");
-            Set(wrapper, "_isRequestToMMSServerCompleted", true);
             return h;
         }
 
@@ -145,26 +144,31 @@ namespace Security.Tests
             w.CurrentDeviceMMSData.TotalShotsTaken = 40;
             Get(counter, "Value");
 
-            Call(counter, "CompareWithServerData");
-            Assert.Equal((short)40, Get(counter, "Value"));
-
             Call(counter, "ServiceGetRequestResultCallback", reply(row(55)));
+            Assert.Equal((short)0, Get(counter, "Value"));
+            Assert.Equal(40, w.TotalShotsTaken);
+            Set(w, "isMMSDataReady", true);
+            Call(counter, "CompareWithServerData");
             Assert.Equal((short)55, Get(counter, "Value"));
             Assert.Equal(55, w.TotalShotsTaken);
 
+            w.CurrentDeviceMMSData.TotalShotsTaken = 70;
+            Call(counter, "CompareWithServerData");
+            Assert.Equal((short)70, Get(counter, "Value"));
+
             int queued = adds.Count;
             Call(counter, "ServiceGetRequestResultCallback", reply(row(3)));
-            Assert.Equal((short)55, Get(counter, "Value"));
+            Assert.Equal((short)70, Get(counter, "Value"));
             Assert.Equal(queued + 1, adds.Count);
 
             Call(counter, "ServiceGetRequestResultCallback", "{\"code\":401,\"status\":\"error\",\"message\":\"no key\"}");
             Call(counter, "ServiceGetRequestResultCallback", reply(row(99).Replace("\"99\"", "\"many\"")));
-            Assert.Equal((short)55, Get(counter, "Value"));
+            Assert.Equal((short)70, Get(counter, "Value"));
             Assert.Equal(1, h.Logged("code=401, status=error, message=no key"));
 
-            w.CurrentDeviceMMSData.TotalShotsTaken = 60;
+            w.CurrentDeviceMMSData.TotalShotsTaken = 90;
             Call(counter, "ServiceGetRequestResultCallback", reply(""));
-            Assert.Equal((short)60, Get(counter, "Value"));
+            Assert.Equal((short)90, Get(counter, "Value"));
             Assert.Equal(queued + 2, adds.Count);
         }
 
