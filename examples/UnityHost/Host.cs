@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
 using DalviRel.Security;
@@ -104,33 +105,28 @@ namespace UnityHost
         }
 
         /// <summary>
-        /// PlayerPrefs' part: string values kept in one file.
+        /// PlayerPrefs' part: string values kept in memory and written to one file on each change.
         /// </summary>
         private class FileSaver : ISaver
         {
             private readonly string _path;
+            private readonly Dictionary<string, string> _prefs;
 
             public FileSaver(string path)
             {
                 _path = path;
+                _prefs = File.Exists(path) ? new JSONObject(File.ReadAllText(path)).ToDictionary() : new Dictionary<string, string>();
             }
 
             public string GetString(string key, string defaultValue = "")
             {
-                JSONObject prefs = Load();
-                return prefs.GetField(key)?.str ?? defaultValue;
+                return _prefs.TryGetValue(key, out string value) ? value : defaultValue;
             }
 
             public void SetString(string key, string value)
             {
-                var prefs = Load().ToDictionary();
-                prefs[key] = value;
-                File.WriteAllText(_path, new JSONObject(prefs).ToString());
-            }
-
-            private JSONObject Load()
-            {
-                return File.Exists(_path) ? new JSONObject(File.ReadAllText(_path)) : new JSONObject();
+                _prefs[key] = value;
+                File.WriteAllText(_path, new JSONObject(_prefs).ToString());
             }
         }
     }

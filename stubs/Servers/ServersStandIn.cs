@@ -129,10 +129,10 @@ namespace Servers
                 return "<MembershipData><Error>unknown token</Error></MembershipData>";
             if (!_members.TryGetValue(esn, out MMSData record))
                 return "<MembershipData><Error>unknown ESN</Error></MembershipData>";
-            byte[] info = HexToBytes(record.PackToString(1024));
+            byte[] info = Convert.FromHexString(record.PackToString(1024));
             byte[] key = Encoding.UTF8.GetBytes(esn);
             Decode.GetMembershipInfo(ref info, ref key);
-            return "<MembershipData><ESN>" + esn + "</ESN><MembershipInfo>0x" + BitConverter.ToString(info).Replace("-", "") + "</MembershipInfo></MembershipData>";
+            return "<MembershipData><ESN>" + esn + "</ESN><MembershipInfo>0x" + Convert.ToHexString(info) + "</MembershipInfo></MembershipData>";
         }
 
         private string GetShots(string esn)
@@ -179,14 +179,6 @@ namespace Servers
         public static string Base64Xml(byte[] content)
         {
             return "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<Response><base64Binary>" + Convert.ToBase64String(content) + "</base64Binary></Response>";
-        }
-
-        private static byte[] HexToBytes(string hex)
-        {
-            byte[] bytes = new byte[hex.Length / 2];
-            for (int i = 0; i < bytes.Length; i++)
-                bytes[i] = Convert.ToByte(hex.Substring(i * 2, 2), 16);
-            return bytes;
         }
     }
 }
