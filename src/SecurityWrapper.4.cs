@@ -365,8 +365,6 @@ namespace DalviRel.Security.iOS
 					_isDone = true;
 					_started = false;
 
-					// _error is never cleared in Reset, so after one creation error every later
-					// completed request is reported as failed.
 					_error = webExcp.Message;
 				}
 			}
@@ -389,6 +387,7 @@ namespace DalviRel.Security.iOS
 				catch (Exception e)
 				{
 					SecurityWrapper.Instance.Service.Logger.LogError(e.Message);
+					_error = e.Message;
 					_isDone = true;
 
 				}
@@ -399,6 +398,7 @@ namespace DalviRel.Security.iOS
 				_started = false;
 				_callResult = null;
 				_failAction = null;
+				_error = null;
 
 				waitingTime = 0.0f;
 			}

@@ -170,6 +170,21 @@ namespace Security.Tests
             Call(counter, "ServiceGetRequestResultCallback", reply(""));
             Assert.Equal((short)90, Get(counter, "Value"));
             Assert.Equal(queued + 2, adds.Count);
+
+            h.Host.NetworkState = NetworkState.Reachable;
+            h.Host.Options.ShotsServiceUrl = "http://127.0.0.1:9/";
+            Set(w, "lastActiveEsn", "ESN2");
+            w.CurrentDeviceMMSData.TotalShotsTaken = 120;
+            Get(counter, "Value");
+            var gets = (Queue<string>)Get(counter, "_getRequestsQueue");
+            DateTime end = DateTime.Now.AddSeconds(10);
+            while ((gets.Count > 0 || (bool)Get(counter, "_getRequestInProgress")) && DateTime.Now < end)
+            {
+                Call(counter, "Update");
+                System.Threading.Thread.Sleep(10);
+            }
+            Call(w, "BallHitHandler", new RIPEHelperState());
+            Assert.Equal((short)121, Get(counter, "Value"));
         }
 
         [Fact]
