@@ -1057,11 +1057,13 @@ namespace DalviRel.Security.iOS
                     StreamReader streamReader = new StreamReader(responseStream);
 
                     _result = streamReader.ReadToEnd();
+                    response.Close();
                     _isDone = true;
                 }
                 catch (Exception ex)
                 {
                     Instance.Service.Logger.LogError(ex.Message);
+                    _error = ex.Message;
                     _isDone = true;
                 }
             }

@@ -33,6 +33,7 @@ namespace DalviRel.Security.iOS
 				GCHandle gcStatic = GCHandle.Alloc(IOsMMSData, GCHandleType.Pinned);
 				IntPtr arrayRef = gcStatic.AddrOfPinnedObject();
 				RIPEErrType rtn = RIPEBoxGetUserPersistentData(RipeHandle, arrayRef);
+				gcStatic.Free();
 				SecurityWrapper.Instance.Service.Logger.Log("RIPEBoxGetUserPersistentData: " + rtn);
 				// MMSData is filled even when the read fails. Callers must check isMMSDataReady,
 				// which is 1 on success and 0 otherwise.
@@ -55,6 +56,8 @@ namespace DalviRel.Security.iOS
                 Marshal.Copy(data, 0, arrayRef, data.Length);
 
 				RIPEErrType rtn = RIPEBoxSetUserPersistentData(RipeHandle, arrayRef, 4283856185u);
+				gcStatic.Free();
+				Marshal.FreeHGlobal(arrayRef);
 				SecurityWrapper.Instance.Service.Logger.Log("RIPEBoxSetUserPersistentData: " + rtn);
 				// The send command goes out only after the data has been stored. The returned
 				// error comes from whichever step ran last.
@@ -174,14 +177,14 @@ namespace DalviRel.Security.iOS
 					ObjRef.isTriggerDetected = false;
 				break;
 				case RIPEEventType.RIPE_EVT_DISCOVER_LIST_READY:					
+					// The flag is cleared here so StartDiscover can run again later.
+					ObjRef.isDiscoveryInProgress = false;					
 					// Discovery results are ignored while connected or while a connect is pending,
 					// so a late list cannot start a second connection.
 					if (ObjRef.isBoxConnected || ObjRef._connectingInProgress)
 					{
 						break;
 					}						
-					// The flag is cleared here so StartDiscover can run again later.
-					ObjRef.isDiscoveryInProgress = false;					
 					ObjRef.localDebugMsg("Discover list Ready");
 					ret = RIPEGetDiscoveredBoxList(ObjRef.RipeHandle, ref ObjRef.m_pboxHeadNode);
 					ObjRef.GetAllAvailableDevices(ObjRef.m_pboxHeadNode);
@@ -200,6 +203,7 @@ namespace DalviRel.Security.iOS
 						// by a later firmware event.
 						ObjRef.IsFWUpgradeAvailable = false;
 						ret = RIPEBoxConnect(ObjRef.RipeHandle, ObjRef.nodeID);
+						ObjRef._connectingInProgress = ret == RIPEErrType.RIPE_ERR_NONE;
 						ObjRef.localDebugMsg("try to connect, result:" + ret);
 					}
 					else
@@ -293,9 +297,9 @@ namespace DalviRel.Security.iOS
                     RIPEGetBoxData(pnode, ref boxData);
                     SecurityWrapper.Instance.Service.Logger.Log($"Device: ID={ID}, boxIP={boxData.boxIP}, boxName={boxData.boxName}, adapterIP={boxData.adapterIP}, adapterName={boxData.adapterName}, adapterType={boxData.adapterType}");
                     _boxesList.Add(boxData);
-                    // Boxes are keyed by name. A second box with a name already present makes
-                    // Dictionary.Add throw ArgumentException.
-                    _boxesDic.Add(boxData.boxName, ID);
+                    // Boxes are keyed by name. A second box with a name already present takes
+                    // its place.
+                    _boxesDic[boxData.boxName] = ID;
 
                     pnode = RIPEGetNextNode(pnode);
                     isNULL = RIPEIsNodeNULL(pnode);
@@ -316,7 +320,7 @@ namespace DalviRel.Security.iOS
                 {
                     SecurityWrapper.Instance.Service.Logger.Log($"Manually connect to device with ID: {_boxesDic[boxName]} and name {boxName}");
                     _connectingInProgress = true;
-                    RIPEBoxConnect(RipeHandle, _boxesDic[boxName]);
+                    _connectingInProgress = RIPEBoxConnect(RipeHandle, _boxesDic[boxName]) == RIPEErrType.RIPE_ERR_NONE;
                 }
             }
 

@@ -152,19 +152,27 @@ namespace DalviRel.Security.iOS
 				if (string.IsNullOrEmpty(data))
 					return;
 
-				JSONObject json = new JSONObject(data);
-
-				string status = json.GetField("status").str;
-
-				if (status.Equals("error"))
+				try
 				{
-					float code = json.GetField("code").n;
-					string message = json.GetField("message").str;
+					JSONObject json = new JSONObject(data);
 
-					SecurityWrapper.Instance.Service.Logger.Log(string.Format("Total Shots Service request error: code={0}, status={1}, message={2}", code, status, message));
+					string status = json.GetField("status").str;
+
+					if (status.Equals("error"))
+					{
+						float code = json.GetField("code").n;
+						string message = json.GetField("message").str;
+
+						SecurityWrapper.Instance.Service.Logger.Log(string.Format("Total Shots Service request error: code={0}, status={1}, message={2}", code, status, message));
+					}
+					else
+						SecurityWrapper.Instance.Service.Logger.Log("Total Shots Counter Add Request Success! Counter = " + Data.ClientShotCount);
 				}
-				else
-					SecurityWrapper.Instance.Service.Logger.Log("Total Shots Counter Add Request Success! Counter = " + Data.ClientShotCount);
+				catch (Exception ex)
+				{
+					SecurityWrapper.Instance.Service.Logger.LogError("Exception in TotalShotsCounter during parsing response. Error = " + ex.Message);
+					SecurityWrapper.Instance.Service.Logger.LogError("Response: " + data);
+				}
 			}
 
 			/// <summary>
@@ -375,12 +383,15 @@ namespace DalviRel.Security.iOS
 				{
 					SecurityWrapper.Instance.Service.Logger.Log("In TotalShotsService response callback.");
 					RequestState rs = (RequestState)ar.AsyncState;
+					if (rs.request != request)
+						return;
 
 					HttpWebResponse resp = (HttpWebResponse) rs.request.EndGetResponse(ar);
 
 					Stream stream = resp.GetResponseStream();
 					StreamReader reader = new StreamReader(stream);
 					_result = reader.ReadToEnd();
+					resp.Close();
 
 					_isDone = true;
 				}
@@ -399,6 +410,7 @@ namespace DalviRel.Security.iOS
 				_callResult = null;
 				_failAction = null;
 				_error = null;
+				request = null;
 
 				waitingTime = 0.0f;
 			}
@@ -444,6 +456,7 @@ namespace DalviRel.Security.iOS
 				if (waitingTime >= waitTime)
 				{
 					SecurityWrapper.Instance.Service.Logger.Log("TotalShotsService. Receiving data from server waiting timeout.");
+					request.Abort();
 					if (_failAction != null)
 						_failAction();
 					

@@ -128,12 +128,6 @@ namespace DalviRel.Security.iOS
                 }
 
 
-                // While a transaction runs, the call returns without queueing and without calling
-                // either action. The caller gets no answer for this ESN.
-                if (_requestInProgress)
-                    return;
-
-
                 var requestedMMS = new MMSRequest
                 {
                     Esn = esn,
@@ -482,8 +476,10 @@ namespace DalviRel.Security.iOS
                     var alreadyDecoded = CheckIfMMSEncoded(mms_part);
                     if (!alreadyDecoded)
                     {
-                        // This throws on an odd number of hex digits. The exception is not caught
-                        // within GetResult.
+                        // An odd number of hex digits can't be converted, so the record is
+                        // rejected.
+                        if (mms_part.Length % 2 == 1)
+                            return false;
                         byte[] myMembershipInfo = StringToByteArrayFastest(mms_part);
                         // The key is the UTF-8 bytes of the requested ESN, not the ESN returned by
                         // the server.

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Text;
+using System.Threading;
 using DalviRel.Security;
 using DalviRel.Security.iOS;
 using DalviRel.Security.JSON;
@@ -95,6 +96,36 @@ namespace Security.Tests
             Assert.Null(result("not xml", "REE1"));
             Assert.Null(result(ServersStandIn.Base64Xml(Encoding.UTF8.GetBytes("<MembershipData/>")), "REE1"));
             Assert.Null(result(null, "REE1"));
+            Assert.Null(result(xmlOf("REE1", "0xABC"), "REE1"));
+        }
+
+        [Fact]
+        public void MembershipLookupsAreAnsweredWhenTheServerFailsOrIsBusy()
+        {
+            using var h = new Harness();
+            h.Host.NetworkState = NetworkState.Reachable;
+            h.Host.Options.MMSServiceUrl = "http://127.0.0.1:9/";
+            new SecurityWrapper(h.Host);
+            string answer = null;
+            Action<object> run = target =>
+            {
+                for (DateTime end = DateTime.Now.AddSeconds(5); answer == null && DateTime.Now < end; Thread.Sleep(10))
+                    Call(target, "Update");
+            };
+
+            object service = Activator.CreateInstance(Nested("MMSService"), true);
+            Call(service, "LoadMMSForEsns", (object)new[] { "REE1" });
+            Call(service, "Update");
+            Call(service, "GetMMSForEsn", "REE2", (Action<string, string>)((esn, mms) => answer = esn), (Action<string>)(esn => answer = "fail " + esn));
+            run(service);
+            Assert.Equal("fail REE2", answer);
+
+            answer = null;
+            object call = Activator.CreateInstance(Nested("MMSDataService"), true);
+            Set(call, "BaseUrl", h.Host.Options.MMSServiceUrl);
+            Call(call, "Call", (Action<string>)(data => answer = "success"), (Action)(() => answer = "fail"));
+            run(call);
+            Assert.Equal("fail", answer);
         }
 
         [Fact]
@@ -188,6 +219,23 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void DiscoveryTakesTwinNamesAndReconnectsAfterARefusedConnectAndADrop()
+        {
+            using var h = new Harness(Box("RIPE-Twin", "REE1") + Box("RIPE-Twin", "REE2"));
+            SecurityWrapper w = h.Start();
+            bool connected = false;
+            w.addOnDeviceConnectedEventHandler(() => connected = true);
+            Assert.True(h.RunUntil(() => connected && h.Logged("Done waiting for discover") > 0, 10));
+            Assert.Equal(2, w.GetDevices().Count);
+
+            h.RunUntil(() => false, 0.5f);
+            w.ConnectToDevice("RIPE-Twin");
+            RIPEStubDropConnection();
+            Assert.True(h.RunUntil(() => !w.IsConnected, 3));
+            Assert.True(h.RunUntil(() => w.IsConnected, 10));
+        }
+
+        [Fact]
         public void ReadingTheRecordRetriesFiveTimesThenFailsTheLicenceCheck()
         {
             using var h = new Harness(Boxes);
@@ -213,6 +261,7 @@ namespace Security.Tests
             w.addOnDeviceDisconnectedEventHandler(() => disconnected = true);
             Assert.True(h.RunUntil(() => connected && h.Logged("Done waiting for discover") == 1, 10));
             h.RunUntil(() => false, 0.5f);
+            h.Host.Options.AutoConnection = false;
             RIPEStubDropConnection();
             Assert.True(h.RunUntil(() => disconnected, 3));
 
