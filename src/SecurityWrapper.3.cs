@@ -203,7 +203,8 @@ namespace DalviRel.Security.iOS
 						// by a later firmware event.
 						ObjRef.IsFWUpgradeAvailable = false;
 						ret = RIPEBoxConnect(ObjRef.RipeHandle, ObjRef.nodeID);
-						ObjRef._connectingInProgress = ret == RIPEErrType.RIPE_ERR_NONE;
+						if (ret != RIPEErrType.RIPE_ERR_NONE)
+							ObjRef._connectingInProgress = false;
 						ObjRef.localDebugMsg("try to connect, result:" + ret);
 					}
 					else
@@ -320,7 +321,8 @@ namespace DalviRel.Security.iOS
                 {
                     SecurityWrapper.Instance.Service.Logger.Log($"Manually connect to device with ID: {_boxesDic[boxName]} and name {boxName}");
                     _connectingInProgress = true;
-                    _connectingInProgress = RIPEBoxConnect(RipeHandle, _boxesDic[boxName]) == RIPEErrType.RIPE_ERR_NONE;
+                    if (RIPEBoxConnect(RipeHandle, _boxesDic[boxName]) != RIPEErrType.RIPE_ERR_NONE)
+                        _connectingInProgress = false;
                 }
             }
 
