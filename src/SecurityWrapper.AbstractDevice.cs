@@ -19,17 +19,17 @@ namespace DalviRel.Security.iOS
             public const string sNoESN = "NO_ESN";
             protected const float standardFreezeTime = 12f;
 
-            public Action<int> recievePing;
+            public Action<int> receivePing;
             public MMSData currentMMSData;
             public RIPEHelperState m_RIPEState;
             public RIPEHelperState oldState;
             public RIPEMMSData m_RIPEMMSData;
             public bool VisibleSpeedReady;
             public bool VisibleSpinReady;
-            public ErrorWarningCodes bErrorWarningCodes;
+            public ErrorWarningCodes errorWarningCode;
             protected RIPEHelperState m_debugRIPEHelperState;
 
-            public bool inittingRIPE = true;
+            public bool initializingRIPE = true;
             public bool canHitShot = false;
             protected bool sentInitFlag = false;
             protected bool initSecondTryDone = false;
@@ -124,7 +124,7 @@ namespace DalviRel.Security.iOS
             public abstract void ConnectToDevice(string boxName);
             public abstract string GetFWVersion();
             public abstract bool IsConnected();
-            public abstract bool IsEventRecieved(RIPEEventType ripeEvent);
+            public abstract bool IsEventReceived(RIPEEventType ripeEvent);
             public abstract void UnityRipeCallback(string eventNumStr);
             public abstract bool IsFWUpgradeAvailable();
             protected abstract void ActionAfterDiscover();
@@ -147,7 +147,7 @@ namespace DalviRel.Security.iOS
             /// </summary>
             protected void ActionAfterInitialize()
             {
-                inittingRIPE = false;
+                initializingRIPE = false;
                 m_initialized = true;
                 Instance.Service.Logger.Log("Action after initialize!");
             }

@@ -30,7 +30,7 @@ namespace DalviRel.Security.iOS
         private DateTime deviceConnectedTime;
         private bool _launching;
         private bool isMMSDataReady;
-        private bool mWas25BatChargeEmitted;
+        private bool mWasLowBatChargeEmitted;
         private string _clientGuid;
 
         public SecurityWrapper(ISecurityWrapperService service)

@@ -97,7 +97,7 @@ namespace DalviRel.Security.iOS
             override public void Start()
             {
                 Instance.Service.Logger.Log("target framerate is " + Instance.Service.FrameRate);
-                bErrorWarningCodes = (ErrorWarningCodes) (-1);
+                errorWarningCode = (ErrorWarningCodes) (-1);
                 ripeInterface = new RipeUnityInterface();
                 _boxParams = new RIPEHelperBoxParams();
                 _boxParams.chargingState = 0;
@@ -259,7 +259,7 @@ namespace DalviRel.Security.iOS
                 // The auto-arm timers are advanced before this frame's state and event are read,
                 // so a re-arm issued here is seen by the box before the trigger and shot handlers
                 // below run.
-                HandllingTheLastingShot();
+                HandlingTheLastingShot();
 
                 RIPEHelperGetState(out newRIPEState); //read from stm
                 
@@ -304,7 +304,7 @@ namespace DalviRel.Security.iOS
             /// trigger sequence may stay open: after 12 s (20 s once speed is ready) the shot is
             /// reset and the box is re-armed. routineArmTimer re-arms periodically while idle.
             /// </summary>
-            void HandllingTheLastingShot()
+            void HandlingTheLastingShot()
             {                
                 if(Instance.Service.Options.AutoArm == false) return;
                 
@@ -457,10 +457,10 @@ namespace DalviRel.Security.iOS
                 // started by the retry below.
                 if( ripePingState > int.MinValue 
 					&& ripePingState != (int) RIPEEventType.RE_SEARCH_DEVICE_NEXT 
-					&& inittingRIPE)
+					&& initializingRIPE)
                 {
                     Instance.Service.Logger.Log("good ripe ping");
-                    inittingRIPE = false;
+                    initializingRIPE = false;
                 }
 
                 // RIPELoadSucceed is raised at most once, on the first real ping, and sentInitFlag latches
@@ -479,25 +479,25 @@ namespace DalviRel.Security.iOS
 
                 // No ping, or still searching, outside an init phase restarts discovery.
                 // initSecondTryDone is never set in this class, so this retry can repeat every
-                // time inittingRIPE is cleared.
-                if (!inittingRIPE
+                // time initializingRIPE is cleared.
+                if (!initializingRIPE
 						&& (ripePingState <= int.MinValue 
 						|| ripePingState == (int) RIPEEventType.RE_SEARCH_DEVICE_NEXT) 
 						&& !initSecondTryDone)
                 {
 					Instance.Service.Logger.Log("ripe helper NOT pinging, trying again");
-					Instance.Service.Logger.Log("inittingRIPE " + inittingRIPE);
+					Instance.Service.Logger.Log("initializingRIPE " + initializingRIPE);
 					Instance.Service.Logger.Log("ripePingState " + ripePingState);
 					Instance.Service.Logger.Log("initSecondTry " + initSecondTryDone);
-                    inittingRIPE = true;
+                    initializingRIPE = true;
                     RIPEDiscoverBoxes();                   
                 }
 
                 // Every frame's event code is forwarded, including int.MinValue, so subscribers
                 // must filter it themselves.
-                if (recievePing != null)
+                if (receivePing != null)
                 {
-                    recievePing(ripePingState);
+                    receivePing(ripePingState);
                 }
             }
 
@@ -566,9 +566,9 @@ namespace DalviRel.Security.iOS
 			{
 				// Zero is written on disconnect. On reconnect the code goes back to -1, the same
 				// value Start sets.
-				if (bErrorWarningCodes == 0)
+				if (errorWarningCode == 0)
 				{
-					bErrorWarningCodes = (ErrorWarningCodes) (-1);
+					errorWarningCode = (ErrorWarningCodes) (-1);
 				}
 				
 				// Connected is raised only on the change from 0 to 1, and 3 s later. Each
@@ -634,7 +634,7 @@ namespace DalviRel.Security.iOS
                   {
                     m_RIPEState.isBoxConnected = 0;
                     OnDeviceDisconnectedInvoker.Invoke();
-					bErrorWarningCodes = 0;
+					errorWarningCode = 0;
                 }
             }
 			
@@ -780,7 +780,7 @@ namespace DalviRel.Security.iOS
             private void SetMMSFailAction(RIPEErrType ripeErrType)
             {
                 Instance.Service.Logger.Log("SetMMSData: ERROR_WRITE_FAILED");
-                bErrorWarningCodes = ErrorWarningCodes.ERROR_WRITE_FAILED;
+                errorWarningCode = ErrorWarningCodes.ERROR_WRITE_FAILED;
             }
 
             void SetMMSCompleteAction(RIPEErrType ripeErrType)
@@ -888,7 +888,7 @@ namespace DalviRel.Security.iOS
                 }
             }
 
-            override public bool IsEventRecieved(RIPEEventType ripeEvent)
+            override public bool IsEventReceived(RIPEEventType ripeEvent)
             {
                 if (!m_initialized)
                     return false;
@@ -924,13 +924,13 @@ namespace DalviRel.Security.iOS
 			protected int _repeated;
 			protected float _waitTime;
 			protected bool _started;
-			protected bool _isComplite;
+			protected bool _isComplete;
 			protected RIPEErrType _result;
 
 			public bool IsComplete
 			{
-				get { return _isComplite; }
-				protected set { _isComplite = value; }
+				get { return _isComplete; }
+				protected set { _isComplete = value; }
 			}
 
 

@@ -207,7 +207,7 @@ namespace DalviRel.Security.iOS
 
             public override void Start()
             {
-                this.bErrorWarningCodes = ErrorWarningCodes.ALL;
+                this.errorWarningCode = ErrorWarningCodes.ALL;
                 this.initRIPEHelper();
                 this.currentMMSData = new MMSData();
                 this.m_RIPEMMSData.isMMSDataReady = 0;
@@ -284,7 +284,7 @@ namespace DalviRel.Security.iOS
                 {
                     this.m_RIPEState = default(RIPEHelperState);
                     this.m_RIPEState.isBoxConnected = 0;
-                    this.inittingRIPE = false;
+                    this.initializingRIPE = false;
                     m_initialized = true;
                     return;
                 }
@@ -358,7 +358,7 @@ namespace DalviRel.Security.iOS
 
             public override bool IsConnected()
             {
-                if (IsEventRecieved(RIPEEventType.eUnityScriptEvt_BoxStatus))
+                if (IsEventReceived(RIPEEventType.eUnityScriptEvt_BoxStatus))
                 {
                     if (Instance.Service.DebugData.RipeHelperState.isBoxConnected == 1)
                     {
@@ -369,7 +369,7 @@ namespace DalviRel.Security.iOS
                 return false;
             }
 
-            public override bool IsEventRecieved(RIPEEventType ripeEvent)
+            public override bool IsEventReceived(RIPEEventType ripeEvent)
             {
                 if (m_initialized)
                 {
@@ -395,9 +395,9 @@ namespace DalviRel.Security.iOS
                     HandlingBoxDisconnectedEvent(ripeHelperState);
                 }
                 
-                if (recievePing != null)
+                if (receivePing != null)
                 {
-                    recievePing(28);
+                    receivePing(28);
                 }
             }
 
@@ -425,7 +425,7 @@ namespace DalviRel.Security.iOS
                 {
                     m_RIPEState.isBoxConnected = 0;
                     OnDeviceDisconnectedInvoker();
-                    bErrorWarningCodes = 0;
+                    errorWarningCode = 0;
                 }
             }
 

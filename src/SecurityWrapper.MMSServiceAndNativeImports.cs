@@ -56,7 +56,7 @@ namespace DalviRel.Security.iOS
             /// <summary>
             /// Gets the membership info from cache if exists, null if not.
             /// </summary>
-            /// <returns>The m m sfrom cache.</returns>
+            /// <returns>The membership info, or an empty string.</returns>
             /// <param name="esn">Esn.</param>
             public string GetMMSFromCache(string esn)
             {
@@ -335,7 +335,7 @@ namespace DalviRel.Security.iOS
 
                 if (xdoc.DocumentElement.GetElementsByTagName("base64Binary").Count == 0)
                 {
-                    Instance.Service.Logger.LogError("Getting base54Binary server failed: " + xdoc.InnerText);
+                    Instance.Service.Logger.LogError("Getting base64Binary server failed: " + xdoc.InnerText);
                     return false;
                 }
 
@@ -374,8 +374,8 @@ namespace DalviRel.Security.iOS
             private bool GetToken(string source, ref string result)
             {
 
-                var xdoc2 = new XmlDocument();
-                xdoc2.XmlResolver = null;
+                var xdoc = new XmlDocument();
+                xdoc.XmlResolver = null;
                 string target;
 
                 if (!GetAndParseBase64StringFromMMSXml(source, out target))
@@ -389,23 +389,23 @@ namespace DalviRel.Security.iOS
                 Instance.Service.Logger.Log("Got string");
                 try
                 {
-                    xdoc2.LoadXml(target);
+                    xdoc.LoadXml(target);
                 }
                 catch (SystemException)
                 {
-                    Instance.Service.Logger.Log("Getting xml failed: " + xdoc2.InnerText);
+                    Instance.Service.Logger.Log("Getting xml failed: " + xdoc.InnerText);
                     return false;
                 }
 
                 // Only the first Token element is used. Without one, the token step counts as
                 // failed.
-                if (xdoc2.DocumentElement.GetElementsByTagName("Token").Count > 0)
+                if (xdoc.DocumentElement.GetElementsByTagName("Token").Count > 0)
                 {
-                    result = xdoc2.DocumentElement.GetElementsByTagName("Token")[0].InnerText;
+                    result = xdoc.DocumentElement.GetElementsByTagName("Token")[0].InnerText;
                     return true;
                 }
 
-                Instance.Service.Logger.Log("Getting token from server failed: " + xdoc2.InnerText);
+                Instance.Service.Logger.Log("Getting token from server failed: " + xdoc.InnerText);
                 return false;
 
 
@@ -473,7 +473,7 @@ namespace DalviRel.Security.iOS
                     
                     // A trailing "FFFF" is taken to mean the text is already plain and needs no
                     // ESN decoding.
-                    var alreadyDecoded = CheckIfMMSEncoded(mms_part);
+                    var alreadyDecoded = CheckIfMMSDecoded(mms_part);
                     if (!alreadyDecoded)
                     {
                         // An odd number of hex digits can't be converted, so the record is
@@ -491,7 +491,7 @@ namespace DalviRel.Security.iOS
 
                         // A decode is accepted only if its output also ends in "FFFF". Anything
                         // else is treated as a wrong key or corrupt data.
-                        var alreadyDecode = CheckIfMMSEncoded(result);
+                        var alreadyDecode = CheckIfMMSDecoded(result);
                         if (!alreadyDecode)
                         {
                             Instance.Service.Logger.LogError("MMS decode failed!");
@@ -522,7 +522,7 @@ namespace DalviRel.Security.iOS
 
             }
 
-            private bool CheckIfMMSEncoded(string mmsString)
+            private bool CheckIfMMSDecoded(string mmsString)
             {
                 return mmsString.EndsWith("FFFF");
             }

@@ -20,27 +20,27 @@ namespace DalviRel.Security.iOS
             private readonly List<Action<RIPEEventType>> _ripeEventListeners = new List<Action<RIPEEventType>>();
 
             public Action OnTriggerDetected = () => {};
-            public Action<RIPEBoxParamsType> OnBoxStatusUpdate = (param0) => {};
+            public Action<RIPEBoxParamsType> OnBoxStatusUpdate = (boxParams) => {};
             public Action OnDeviceReady = () => {};
-            public Action<ShotMode> OnShotModeChanged = (param0) => {};
+            public Action<ShotMode> OnShotModeChanged = (shotMode) => {};
             public Action OnDeviceArmed = () => {};
 
             public int RIPEHelperGetMMSData(out RIPEMMSData data) {
 				SecurityWrapper.Instance.Service.Logger.Log("Received ready event ");
 				// The native call writes into a fixed 1024-byte buffer. The whole buffer is
 				// decoded, so unused zero bytes become NUL characters in the string.
-				byte[] IOsMMSData = new byte[1024];
-				GCHandle gcStatic = GCHandle.Alloc(IOsMMSData, GCHandleType.Pinned);
-				IntPtr arrayRef = gcStatic.AddrOfPinnedObject();
+				byte[] mmsDataBuffer = new byte[1024];
+				GCHandle gcHandle = GCHandle.Alloc(mmsDataBuffer, GCHandleType.Pinned);
+				IntPtr arrayRef = gcHandle.AddrOfPinnedObject();
 				RIPEErrType rtn = RIPEBoxGetUserPersistentData(RipeHandle, arrayRef);
-				gcStatic.Free();
+				gcHandle.Free();
 				SecurityWrapper.Instance.Service.Logger.Log("RIPEBoxGetUserPersistentData: " + rtn);
 				// MMSData is filled even when the read fails. Callers must check isMMSDataReady,
 				// which is 1 on success and 0 otherwise.
-				data.MMSData = System.Text.Encoding.UTF8.GetString(IOsMMSData);
+				data.MMSData = System.Text.Encoding.UTF8.GetString(mmsDataBuffer);
 				if(rtn == RIPEErrType.RIPE_ERR_NONE) {
 					SecurityWrapper.Instance.Service.Logger.Log("!!!!!ReceivedfromBox: ");
-					SecurityWrapper.Instance.Service.Logger.Log("!!Data "+System.Text.Encoding.UTF8.GetString(IOsMMSData));
+					SecurityWrapper.Instance.Service.Logger.Log("!!Data "+System.Text.Encoding.UTF8.GetString(mmsDataBuffer));
 				}
 				data.isMMSDataReady = rtn == RIPEErrType.RIPE_ERR_NONE ? 1 : 0;
 				return data.isMMSDataReady;
@@ -48,15 +48,15 @@ namespace DalviRel.Security.iOS
 
 			public RIPEErrType RIPEHelperSetMMSData(byte[] data) {
 				SecurityWrapper.Instance.Service.Logger.Log("Setting MMS data");
-				GCHandle gcStatic = GCHandle.Alloc(data, GCHandleType.Pinned);
-				IntPtr arrayRef = gcStatic.AddrOfPinnedObject();
+				GCHandle gcHandle = GCHandle.Alloc(data, GCHandleType.Pinned);
+				IntPtr arrayRef = gcHandle.AddrOfPinnedObject();
                 // This reads data[0], so an empty array throws IndexOutOfRangeException.
                 int size = Marshal.SizeOf(data[0]) * data.Length;
                 arrayRef = Marshal.AllocHGlobal(size);
                 Marshal.Copy(data, 0, arrayRef, data.Length);
 
 				RIPEErrType rtn = RIPEBoxSetUserPersistentData(RipeHandle, arrayRef, 4283856185u);
-				gcStatic.Free();
+				gcHandle.Free();
 				Marshal.FreeHGlobal(arrayRef);
 				SecurityWrapper.Instance.Service.Logger.Log("RIPEBoxSetUserPersistentData: " + rtn);
 				// The send command goes out only after the data has been stored. The returned
@@ -439,8 +439,8 @@ namespace DalviRel.Security.iOS
         private partial class TotalShotsCounter:IUpdatable
         {
             #region const fields
-            const int TotalShotsTreshold = 2;
-            const int TotalShotsTresholdDays = 15;
+            const int TotalShotsThreshold = 2;
+            const int TotalShotsThresholdDays = 15;
             const string TotalShotsKey = "TotalShots";
             #endregion
 
@@ -690,7 +690,7 @@ namespace DalviRel.Security.iOS
                 // Sync runs when the app is at least 2 shots ahead, or when 15 or more days have
                 // passed since the last save. For example, one extra shot after 20 days still
                 // syncs.
-                if (remainderShots >= TotalShotsTreshold || remainderDays >= TotalShotsTresholdDays)
+                if (remainderShots >= TotalShotsThreshold || remainderDays >= TotalShotsThresholdDays)
                 {
 
                     SecurityWrapper.Instance.Service.Logger.Log("TotalShots. Updating MMS. TotalShots = " + Data.ClientShotCount +

@@ -787,7 +787,7 @@ namespace DalviRel.Security.iOS
 				}
 
 				if (doc.DocumentElement.GetElementsByTagName ("base64Binary").Count == 0) {
-					Instance.Service.Logger.LogError ("Getting base54Binary server failed: " + doc.InnerText);
+					Instance.Service.Logger.LogError ("Getting base64Binary server failed: " + doc.InnerText);
 					return false;
 				}
 
@@ -802,9 +802,9 @@ namespace DalviRel.Security.iOS
 				}
 
 
-				byte[] reciebed = new byte[0];
+				byte[] received = new byte[0];
 				try {
-					reciebed = Convert.FromBase64String (base64binary);
+					received = Convert.FromBase64String (base64binary);
 				} catch {
 					Instance.Service.Logger.LogError ("FromBase64String failed: " + base64binary);
 					Instance.Service.Logger.LogError ("String size " + base64binary.Length);
@@ -813,9 +813,9 @@ namespace DalviRel.Security.iOS
 
 				// Step 2: Get string from base64 encoded XML string
 
-				target = Encoding.UTF8.GetString(reciebed);
+				target = Encoding.UTF8.GetString(received);
 
-				Instance.Service.Logger.Log (Encoding.UTF8.GetString (reciebed));
+				Instance.Service.Logger.Log (Encoding.UTF8.GetString (received));
 
 				return true;
 			}

@@ -286,7 +286,7 @@ namespace DalviRel.Security.iOS
 
         public bool IsEventReceived(RIPEEventType ripeEvent)
         {
-            return _device.IsEventRecieved(ripeEvent);
+            return _device.IsEventReceived(ripeEvent);
         }
 
         public void LoadMMSForESNs(IEnumerable<string> esns)
@@ -382,27 +382,27 @@ namespace DalviRel.Security.iOS
         /// </summary>
         public ErrorWarningCodes SecurityWrapperErrorCode()
         {
-            if (_device.bErrorWarningCodes == ErrorWarningCodes.None && _device.IsConnected())
+            if (_device.errorWarningCode == ErrorWarningCodes.None && _device.IsConnected())
             {
                 if (BatteryPercent <= 10f
                     && (DateTime.Now - deviceConnectedTime).TotalSeconds >= 10f
-                    && !mWas25BatChargeEmitted)
+                    && !mWasLowBatChargeEmitted)
                 {
-                    mWas25BatChargeEmitted = true;
-                    _device.bErrorWarningCodes = ErrorWarningCodes.LowBattery;
+                    mWasLowBatChargeEmitted = true;
+                    _device.errorWarningCode = ErrorWarningCodes.LowBattery;
                 }
                 else if (BatteryPercent > 10f)
                 {
                     // Rising above 10 percent re-arms the warning.
-                    mWas25BatChargeEmitted = false;
+                    mWasLowBatChargeEmitted = false;
                 }
             }
-            else if (mWas25BatChargeEmitted && _device.bErrorWarningCodes == ErrorWarningCodes.LowBattery)
+            else if (mWasLowBatChargeEmitted && _device.errorWarningCode == ErrorWarningCodes.LowBattery)
             {
-                _device.bErrorWarningCodes = ErrorWarningCodes.None;
+                _device.errorWarningCode = ErrorWarningCodes.None;
             }
 
-            return _device.bErrorWarningCodes;
+            return _device.errorWarningCode;
         }
 
         #endregion Public methods
