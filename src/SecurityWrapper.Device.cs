@@ -97,7 +97,7 @@ namespace DalviRel.Security.iOS
             override public void Start()
             {
                 Instance.Service.Logger.Log("target framerate is " + Instance.Service.FrameRate);
-                errorWarningCode = (ErrorWarningCodes) (-1);
+                errorWarningCode = ErrorWarningCodes.ALL;
                 ripeInterface = new RipeUnityInterface();
                 _boxParams = new RIPEHelperBoxParams();
                 _boxParams.chargingState = 0;
@@ -148,7 +148,7 @@ namespace DalviRel.Security.iOS
 
             override public bool BatteryIsCharging()
             {
-                return (_boxParams.chargingState == 1 ? true : false);
+                return _boxParams.chargingState == 1;
             }
 
             override public float BatteryPercent()
@@ -317,7 +317,7 @@ namespace DalviRel.Security.iOS
                     {
                         inTriggerSequence = false;
                         Instance.Service.Logger.Log("Unfreeze TIMEOUT " + Instance.Service.FrameRate);
-                        freezeTimeOut = 12.0f;
+                        freezeTimeOut = standardFreezeTime;
                         Instance.Service.Logger.Log("Reset the shot");
                         setTriggerToFalse();
                         setSpeedToFalse();
@@ -341,7 +341,7 @@ namespace DalviRel.Security.iOS
                         // Setting -1 stops this first countdown. The timer is re-armed only when
                         // spin ready or a new trigger sequence sets it again.
                         routineArmTimer = -1f;
-                        freezeTimeOut = 12.0f;
+                        freezeTimeOut = standardFreezeTime;
                         setTriggerToFalse();
                         RIPEHelperArm();
                         Instance.Service.FrameRate = highFR;
@@ -532,7 +532,7 @@ namespace DalviRel.Security.iOS
 				if (newRIPEState.isSpinReady == 1)
 				{	
                     // Spin ready that arrives outside a trigger sequence schedules a re-arm after
-                    // 0.5 s, but line 486 overwrites the timer to 12 s in the same pass.
+                    // 0.5 s, but the lines below overwrite the timer to 12 s in the same pass.
                     if (!inTriggerSequence && !unfreezingInSpinReady)
                     {
                         Instance.Service.Logger.Log("Unfreeze  in spinready " + Instance.Service.FrameRate);
@@ -544,9 +544,8 @@ namespace DalviRel.Security.iOS
                     // reloads both timers to 12 s.
                     Instance.Service.FrameRate = highFR;
                     inTriggerSequence = false;
-                    freezeTimeOut = 12.0f;
+                    freezeTimeOut = standardFreezeTime;
                     routineArmTimer = 12f;
-                    freezeTimeOut = 12.0f;
 				}   
             }
 
@@ -568,7 +567,7 @@ namespace DalviRel.Security.iOS
 				// value Start sets.
 				if (errorWarningCode == 0)
 				{
-					errorWarningCode = (ErrorWarningCodes) (-1);
+					errorWarningCode = ErrorWarningCodes.ALL;
 				}
 				
 				// Connected is raised only on the change from 0 to 1, and 3 s later. Each

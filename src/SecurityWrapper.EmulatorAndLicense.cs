@@ -226,9 +226,7 @@ namespace DalviRel.Security.iOS
             {
                 if (m_RIPEState.isBoxConnected == 1)
                 {
-                    var ripeHelperBoxParams = Instance.Service.DebugData.RipeHelperBoxParams;
-                    bool isBoxInApMode = ripeHelperBoxParams.isBoxInAPMode == 1;
-                    return isBoxInApMode;
+                    return Instance.Service.DebugData.RipeHelperBoxParams.isBoxInAPMode == 1;
                 }
 
                 Instance.Service.Logger.Log("box not connected");
@@ -317,8 +315,6 @@ namespace DalviRel.Security.iOS
                 else
                     m_RIPEMMSData.MMSData = Instance.Service.DebugData.MmsData.PackToString();
 
-                byte[] array = System.Text.Encoding.UTF8.GetBytes(m_RIPEMMSData.MMSData);
-
                 m_RIPEMMSData.isMMSDataReady = 1;
 
                 if (m_RIPEMMSData.isMMSDataReady == 1)
@@ -397,7 +393,7 @@ namespace DalviRel.Security.iOS
                 
                 if (receivePing != null)
                 {
-                    receivePing(28);
+                    receivePing((int)RIPEEventType.eUnityScriptEvt_BoxStatus);
                 }
             }
 
@@ -1028,8 +1024,7 @@ namespace DalviRel.Security.iOS
                     requestState.request = request;
 
 
-                    IAsyncResult asyncResult =
-                        request.BeginGetResponse(new AsyncCallback(ResponseCallback), requestState);
+                    request.BeginGetResponse(new AsyncCallback(ResponseCallback), requestState);
                     this._Started = true;
                     this._isDone = false;
                 }

@@ -67,7 +67,7 @@ namespace DalviRel.Security.iOS
                 var mms = "";
                 // The success flag is ignored here. Callers can only tell a miss by the empty
                 // result.
-                var resultfromCache = GetResult(cachedData, esn, ref mms);
+                GetResult(cachedData, esn, ref mms);
                 return mms;
 
             }
@@ -536,7 +536,7 @@ namespace DalviRel.Security.iOS
             private string CheckAndModifyMMSIfNotRegistered(string mmsString, string correctEsn)
             {
                 var mmsData = new MMSData();
-                var origMms = mmsData.UnpackFromString(mmsString);
+                mmsData.UnpackFromString(mmsString);
                 if (mmsData.ESNVerificationCode.Equals("FFFFFFFFFFFF") || !mmsData.Registered)
                 {
                     Instance.Service.Logger.Log("!!! DEVICE NOT REGISTERED !!!");
@@ -566,7 +566,7 @@ namespace DalviRel.Security.iOS
 
             private int GetHexVal(char hex)
             {
-                int val = (int)hex;
+                int val = hex;
                 // '0'-'9' (48-57) subtract 48 and 'A'-'F' subtract 55, so 'A' gives 10. Lowercase
                 // or non-hex characters give wrong values without raising an error.
                 return val - (val < 58 ? 48 : 55);
@@ -819,12 +819,7 @@ namespace DalviRel.Security.iOS
             public int RIPEHelperInit()
             {
 
-                var errType = RIPEErrType.RIPE_NO_ERROR;
-                var isInitalized = false;
-                if (!isInitalized)
-                {
-                    errType = StartRIPE();
-                }
+                var errType = StartRIPE();
                 Instance.Service.Logger.Log("RIPEHelperInit 2\\n");
 
                 return (int)errType;
@@ -984,13 +979,7 @@ namespace DalviRel.Security.iOS
             /// <returns>0 - Success or error code as per RIPEErrType</returns>
             public RIPEErrType RIPEHelperConnectWiFi(string ssid, string pass, int encryption)
             {
-                var errType = setWiFiSSID(ssid, pass, (RIPEEncryptionType) encryption);
-
-                // Both branches return errType unchanged.
-                if(errType == RIPEErrType.RIPE_NO_ERROR)
-                    return RIPEErrType.RIPE_NO_ERROR;
-
-                return errType;
+                return setWiFiSSID(ssid, pass, (RIPEEncryptionType) encryption);
             }
 
 
@@ -1016,8 +1005,7 @@ namespace DalviRel.Security.iOS
             public string RIPEHelperGerFWVersion()
             {
                 var staticParams = getStaticParams();
-                string version = String.Format("{0:N3}", (staticParams.boxFWVersionInfo.majorVer + staticParams.boxFWVersionInfo.minorVer));
-                return version;
+                return String.Format("{0:N3}", (staticParams.boxFWVersionInfo.majorVer + staticParams.boxFWVersionInfo.minorVer));
 
             }
 

@@ -310,8 +310,7 @@ namespace DalviRel.Security.iOS
             public List<RIPECommBoxDataParamsType> GetDevices()
             {
                 // The returned list is a copy, so callers cannot change the internal list.
-                var devicesList = new List<RIPECommBoxDataParamsType>(_boxesList);
-                return devicesList;
+                return new List<RIPECommBoxDataParamsType>(_boxesList);
             }
 
             public void ConnectToDevice(string boxName)
@@ -389,7 +388,7 @@ namespace DalviRel.Security.iOS
 				// When no box is connected, a default-initialised struct is returned without
 				// calling the native API.
 				if (IsBoxConnected()) {
-					RIPEErrType rtn = RIPEGetBoxStaticData(RipeHandle, ref param);
+					RIPEGetBoxStaticData(RipeHandle, ref param);
 				}
 
 				return param;
@@ -399,7 +398,7 @@ namespace DalviRel.Security.iOS
 				state.batteryPercent = m_boxParams.batteryPercent;
 				state.boxRoll = m_boxParams.boxRoll;
 				state.boxTilt = m_boxParams.boxTilt;
-				state.chargingState = (int)m_boxParams.chargingState;
+				state.chargingState = m_boxParams.chargingState;
 				state.isBoxInAPMode = m_boxParams.isBoxInAPMode;
 				state.rssiLevel = m_boxParams.rssiLevel;
 			}

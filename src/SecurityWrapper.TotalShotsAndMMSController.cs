@@ -55,8 +55,7 @@ namespace DalviRel.Security.iOS
 					List<string> columnNames = new List<string>();
 					foreach (var item in dataJSON.GetField("COLUMNS").list)
 					{
-						JSONObject jsonObject = item;
-						columnNames.Add(jsonObject.str);
+						columnNames.Add(item.str);
 					}
 
 					List<JSONObject> listDataValues = dataJSON.GetField("DATA").list;
@@ -67,8 +66,7 @@ namespace DalviRel.Security.iOS
 						// Only the first row of DATA is read; any further rows are ignored.
 						foreach (var item in listDataValues[0].list)
 						{
-							JSONObject jsonObject = item;
-							dataValues.Add(jsonObject.str);
+							dataValues.Add(item.str);
 						}
 
 						// IndexOf gives -1 for a missing column name, so a response that lacks any
@@ -186,10 +184,9 @@ namespace DalviRel.Security.iOS
 				JSONObject jsonData = new JSONObject();
 
 				jsonData.AddField("esn", SecurityWrapper.Instance.lastActiveEsn);
-				// Casts to int so the JSON field is written as a number.
-				jsonData.AddField("deviceShotCount", (int) SecurityWrapper.Instance._device.currentMMSData.TotalShotsTaken);
+				jsonData.AddField("deviceShotCount", SecurityWrapper.Instance._device.currentMMSData.TotalShotsTaken);
 				jsonData.AddField("deviceShotCountDate", SecurityWrapper.Instance._device.currentMMSData.TotalShotsTakenLastUpdatedDate.ToString("G"));
-				jsonData.AddField("clientShotCount", (int) Data.ClientShotCount);
+				jsonData.AddField("clientShotCount", Data.ClientShotCount);
 				jsonData.AddField("clientShotCountDate", Data.ClientShotCountDate.ToString("G"));
 				// DateTime.Now is already local, so ToLocalTime leaves it unchanged.
 				jsonData.AddField("clientDate", DateTime.Now.ToLocalTime().ToString("G"));
@@ -366,7 +363,7 @@ namespace DalviRel.Security.iOS
 					rs.request = request;
 					// BeginGetResponse completes on a worker thread; ResponseCallback only stores
 					// the result and raises _isDone, and Update passes it on.
-					IAsyncResult r = (IAsyncResult)request.BeginGetResponse(new AsyncCallback(ResponseCallback), rs);
+					request.BeginGetResponse(new AsyncCallback(ResponseCallback), rs);
 				}
 				catch (WebException webExcp)
 				{

@@ -474,14 +474,12 @@ namespace DalviRel.Security.iOS
         /// </summary>
         private static void StartDelayedJob(float waitTimeInSeconds, Action completeAction)
         {
-            SecurityWrapper.DelayedJob delayedJob = new SecurityWrapper.DelayedJob(waitTimeInSeconds, completeAction);
-            _instance._jobList.Add((SecurityWrapper.AbstractJob)delayedJob);
+            _instance._jobList.Add(new DelayedJob(waitTimeInSeconds, completeAction));
         }
 
         private static void StartConditionJob(Func<bool> condition, Action completeAction)
         {
-            SecurityWrapper.ConditionJob conditionJob = new SecurityWrapper.ConditionJob(condition, completeAction);
-            _instance._jobList.Add((SecurityWrapper.AbstractJob)conditionJob);
+            _instance._jobList.Add(new ConditionJob(condition, completeAction));
         }
 
         #endregion Task methods
