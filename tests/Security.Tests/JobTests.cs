@@ -23,7 +23,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void Job01_StartLoadsTheSdkAndConnectsTheFirstBoxArmed()
+        public void StartLoadsTheSdkAndConnectsTheFirstBoxArmed()
         {
             using var h = new Harness(Boxes);
             SecurityWrapper w = h.Start();
@@ -39,7 +39,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void Job02_DiscoversTheBoxesAndConnectsOneByName()
+        public void DiscoversTheBoxesAndConnectsOneByName()
         {
             using var h = new Harness(Boxes);
             h.Host.Options.AutoConnection = false;
@@ -54,7 +54,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void Job03_ShotIsReportedDiscardedOrWithheld()
+        public void ShotIsReportedDiscardedOrWithheld()
         {
             using var h = new Harness(Boxes);
             SecurityWrapper w = h.Start();
@@ -91,7 +91,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void Job04_EmulatorConnectsFromTheDebugDataAndMakesAShot()
+        public void EmulatorConnectsFromTheDebugDataAndMakesAShot()
         {
             using var h = new Harness();
             var debug = h.Host.DebugData;
@@ -116,7 +116,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void Job05_BoxCommandsArmModesHandednessAlignmentAndRefusedBeforeReady()
+        public void BoxCommandsArmModesHandednessAlignmentAndRefusedBeforeReady()
         {
             using var h = new Harness(Boxes);
             SecurityWrapper w = h.Start();
@@ -149,7 +149,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void Job06_AccessPointAndWiFiSetup()
+        public void AccessPointAndWiFiSetup()
         {
             using var h = new Harness(Boxes);
             SecurityWrapper w = h.Start();
@@ -174,7 +174,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void Job07_BoxStatusAndLowBatteryWarning()
+        public void BoxStatusAndLowBatteryWarning()
         {
             using var h = new Harness(Boxes);
             SecurityWrapper w = h.Start();
@@ -204,7 +204,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void Job08_SerialIsCleanedAndFirmwareVersionRead()
+        public void SerialIsCleanedAndFirmwareVersionRead()
         {
             using var h = new Harness(Box("RIPE-Range", "#*REE321-123456"));
             SecurityWrapper w = h.Start();
@@ -219,7 +219,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void Job09_OfferedFirmwareIsUpgradedBeforeTheBoxCountsAsConnected()
+        public void OfferedFirmwareIsUpgradedBeforeTheBoxCountsAsConnected()
         {
             using var h = new Harness(Box("RIPE-Range", "REE321123456", offer: "1.5"));
             SecurityWrapper w = h.Start();
@@ -237,7 +237,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void Job10_MembershipRecordIsReadFromAndWrittenToTheBox()
+        public void MembershipRecordIsReadFromAndWrittenToTheBox()
         {
             using var h = new Harness(Boxes);
             SecurityWrapper w = h.Start();
@@ -263,7 +263,7 @@ namespace Security.Tests
             + "REE100000002 yes Lapsed -420 -60 -420 5 -70 4,34\n";
 
         [Fact]
-        public void Job11_NewerServerRecordIsWrittenToTheBoxCachedAndBulkLoaded()
+        public void NewerServerRecordIsWrittenToTheBoxCachedAndBulkLoaded()
         {
             using var h = new Harness(Boxes, Members);
             SecurityWrapper w = h.Start();
@@ -285,7 +285,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void Job12_BoxWithoutRecordGetsTheDefaultRecordAndATrial()
+        public void BoxWithoutRecordGetsTheDefaultRecordAndATrial()
         {
             using var h = new Harness(Box("RIPE-Garage", "REE321654321"));
             SecurityWrapper w = h.Start();
@@ -308,7 +308,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void Job13_ShotsAreCountedSavedAndSyncedWithTheServer()
+        public void ShotsAreCountedSavedAndSyncedWithTheServer()
         {
             using var h = new Harness(Boxes, Members);
             SecurityWrapper w = h.Start();
@@ -331,7 +331,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void Job14_NativeEventsArriveThroughUnityRipeCallback()
+        public void NativeEventsArriveThroughUnityRipeCallback()
         {
             using var h = new Harness(Boxes);
             SecurityWrapper w = h.Start();
@@ -354,7 +354,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void Job15_PauseResumesAndQuitStopsTheBox()
+        public void PauseResumesAndQuitStopsTheBox()
         {
             using var h = new Harness(Boxes);
             SecurityWrapper w = h.Start();
